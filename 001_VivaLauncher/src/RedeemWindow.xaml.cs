@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using VivaLauncher.API;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace VivaLauncher
+{
+    /// <summary>
+    /// Interaction logic for RedeemWindow.xaml
+    /// </summary>
+    public partial class RedeemWindow : Window
+    {
+        public event EventHandler<RedeemedEventArgs> OnCodeRedeemed;
+
+        private APIHandler API;
+
+        private MainWindow _mainWindowWithBackground;
+
+        private MainWindow _mainWindow;
+
+        public RedeemWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void Window_OnLoaded(object sender, RoutedEventArgs e)
+        {
+            CodeTextBox.Text = "Enter your code here";
+        }
+
+        public void SetAPI(APIHandler handler)
+        {
+            API = handler;
+        }
+
+        private async void RedeemKey()
+        {
+            var tuple = await API.RedeemCodeAsync(CodeTextBox.Text);
+
+
+            List<AvailableGameVersion> unFilteredResults;
+
+            if (File.Exists(DirInfo.AvailableBetaDir.Value))
+            {
+                unFilteredResults =
+                    JsonConvert.DeserializeObject<List<AvailableGameVersion>>(File.ReadAllText(DirInfo.AvailableBetaDir.Value));
+            }
+            else
+            {
+                unFilteredResults = new List<AvailableGameVersion>();
+            }
+
+            var results = unFilteredResults.Where(item => item?.VersionName == tuple?.Item2?.VersionName).FirstOrDefault();
+
+            if (results == null)
+            {
+                if (tuple.Item1)
+                {
+                    TriggerCodeRedeemed(tuple.Item2);
+                }
+
+                else
+                {
+                    CodeTextBox.Text = "403 Invalid code. Double check code and try again.";
+                }
+            }
+
+        }
+
+        private void RedeemButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            RedeemKey();
+        }
+
+        private void CodeTextBox_OnKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Return)
+            {
+                RedeemKey();
+            }
+        }
+
+        private void CencelButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        protected virtual void TriggerCodeRedeemed(API.Components.APIVersion version)
+        {
+            OnCodeRedeemed?.Invoke(this,new RedeemedEventArgs(version, CodeTextBox.Text));
+            Close();
+        }
+
+        private void CodeTextBox_OnGotFocus(object sender, RoutedEventArgs e)
+        {
+            if (CodeTextBox.Text == "Enter your code here")
+            {
+                CodeTextBox.Text = string.Empty;
+            }
+        }
+    }
+}
