@@ -30,7 +30,6 @@ using UriBuilder = System.UriBuilder;
 using VivaLauncher.API;
 using VivaLauncher.API.Components;
 using VivaLauncher.Configuration;
-using VivaLauncher.Logger;
 namespace VivaLauncher
 {
     public partial class StartupWindow : Window

@@ -20,7 +20,6 @@ using Encoding = System.Text.Encoding;
 using Newtonsoft.Json;
 using Squirrel;
 using VivaLauncher.Configuration;
-using VivaLauncher.Logger;
 
 namespace VivaLauncher
 {

@@ -14,10 +14,9 @@ using System.Windows.Controls;
 using VivaLauncher.API.APIExceptions;
 using VivaLauncher.API.Components;
 using VivaLauncher.Configuration;
-using VivaLauncher.Data.DbModels;
-using VivaLauncher.Utils;
+using Data.DbModels;
 
-using static VivaLauncher.Data.DbModels.GameVersionModel;
+using static Data.DbModels.GameVersionModel;
 
 namespace VivaLauncher.API
 {
