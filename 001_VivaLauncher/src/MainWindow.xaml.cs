@@ -61,7 +61,7 @@ namespace VivaLauncher
         /// Launcher settings, read from Persistent.json when that file exists and otherwise built
         /// from defaults that put the game folder under the same AppData root.
         /// </summary>
-        private PersistentData Persistent { get; set; }
+        private Configuration.PersistentData Persistent { get; set; }
 
         /// <summary>
         /// Status of the current drop-down item. CheckSelectedVersion writes it and
@@ -90,11 +90,11 @@ namespace VivaLauncher
 
             if (!File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\Resources\\Persistent.json"))
             {
-                Persistent = new PersistentData(true, true, true, true, "", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\Game", "api");
+                Persistent = new Configuration.PersistentData(true, true, true, true, "", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\Game", "api");
             }
             else
             {
-                Persistent = PersistentData.ReadFromFile();
+                Persistent = Configuration.PersistentData.ReadFromFile();
             }
 
             // If InitializeComponent throws, the exception goes to an ErrorWindow and construction
@@ -120,7 +120,7 @@ namespace VivaLauncher
         }
 
         /// <summary>
-        /// Only versions whose VersionName is not yet in the table are inserted, as Public, not
+        /// Only versions whose VersionName is not yet in the table are inserted, as Release, not
         /// installed and with no code. Rows that already exist keep their stored fields even if the
         /// service now reports other values. When the service returns null the merge is skipped,
         /// but the list is still rebuilt from the rows already stored.
@@ -149,7 +149,7 @@ namespace VivaLauncher
                             version.VersionLadder = apiReturn[i].VersionLadder;
                             version.HotfixLadder = apiReturn[i].HotfixLadder;
                             version.IsInstalled = false;
-                            version.Type = GameVersionModel.GameVersionType.Public;
+                            version.Type = GameVersionModel.GameVersionType.Release;
                             await context.AvailableGameVersions.AddAsync(version);
                         }
                     }

@@ -29,8 +29,8 @@ namespace VivaLauncher
             RemoveDepreciatedBetasRadioOn.IsChecked = false;
             RemoveDepreciatedBetasRadioOff.IsChecked = false;
 
-            RemoveDepreciatedBetasRadioOn.IsChecked = PersistentData.ReadFromFile().RemoveDepreciatedBetas;
-            RemoveDepreciatedBetasRadioOff.IsChecked = !PersistentData.ReadFromFile().RemoveDepreciatedBetas;
+            RemoveDepreciatedBetasRadioOn.IsChecked = Configuration.PersistentData.ReadFromFile().RemoveDepreciatedBetas;
+            RemoveDepreciatedBetasRadioOff.IsChecked = !Configuration.PersistentData.ReadFromFile().RemoveDepreciatedBetas;
             _Startup = false;
         }
 
@@ -51,7 +51,7 @@ namespace VivaLauncher
                 GameInstallDirectorylabel.Content = dialog.SelectedPath;
                 GameInstallDirectorylabel.ToolTip = 
                     $"Game executable path at: {DirInfo.ExecutablesDir.Value}\\[VersionName]\\vivaproject.exe";
-                PersistentData.ReadFromFile().GameInstallDirectory = dialog.SelectedPath;
+                Configuration.PersistentData.ReadFromFile().GameInstallDirectory = dialog.SelectedPath;
             }
 
         }
@@ -60,14 +60,14 @@ namespace VivaLauncher
         {
             if (_Startup)
                 return;
-            PersistentData.ReadFromFile().RemoveDepreciatedBetas = true;
+            Configuration.PersistentData.ReadFromFile().RemoveDepreciatedBetas = true;
         }
 
         private void RemoveDepreciatedBetasRadioOff_OnChecked(object sender, RoutedEventArgs e)
         {
             if (_Startup)
                 return;
-            PersistentData.ReadFromFile().RemoveDepreciatedBetas = false;
+            Configuration.PersistentData.ReadFromFile().RemoveDepreciatedBetas = false;
         }
 
         private void BrowseButtonLabel_OnMouseEnter(object sender, MouseEventArgs e)

@@ -48,12 +48,12 @@ namespace VivaLauncher
             #region ConfigurationLoader
             UpdateBar("Loading configuration from file...", true);
             // Try to load the configuration from file. Upon failure, set deaults
-            PersistentData config = null;
+            Configuration.PersistentData config = null;
             // Only a JsonSerializationException is treated as a bad file; config stays null and
             // the defaults below replace it.
             try
             {
-                config = PersistentData.ReadFromFile();
+                config = Configuration.PersistentData.ReadFromFile();
             }
             catch (JsonSerializationException)
             {
@@ -64,7 +64,7 @@ namespace VivaLauncher
             {
                 // Defaults are written straight back to disk so the next start reads them instead
                 // of rebuilding them; the game directory sits under the roaming AppData folder.
-                config = new PersistentData();
+                config = new Configuration.PersistentData();
                 config.APISegmentType = "api";
                 config.GameInstallDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Game";
                 config.GameUpdateChecks = true;
@@ -93,10 +93,10 @@ namespace VivaLauncher
                     // The API path segment is taken by reading the settings file again rather than
                     // from the config object above.
                     var response = await httpClient.GetStringAsync(
-                        $"https://api.example/{PersistentData.ReadFromFile().APISegmentType}/cards");
+                        $"https://api.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards");
                     // The result is indexed by group: index 1 holds clothing cards, all of which
                     // are wrapped below, and index 0 holds the character entries.
-                    var cards = CardResponse.CardResponseFromJson(response);
+                    var cards = Data.JsonModels.CardResponse.CardResponseFromJson(response);
                     
                     var clothCardList= new List<ClothingCardModel>();
                     for(int i = 0; i < cards[1].Length; i++)
@@ -114,13 +114,13 @@ namespace VivaLauncher
 
                     var charCardList = new List<CharacterCardModel>();
                     var skinCardList = new List<CharacterSkinCardModel>();
-                    // Character entries come in adjacent pairs, an IdolSuit entry at i and its
-                    // partner at i + 1. For an IdolSuit at index 4, the character model is built
+                    // Character entries come in adjacent pairs, a Character entry at i and its
+                    // partner at i + 1. For a Character at index 4, the character model is built
                     // from entries 4 then 5 and the skin model from 5 then 4. Entries of other
                     // types are skipped as leads.
                     for (int i = 0; i < cards[0].Length; i++)
                     {
-                        if (cards[0][i].Type == TypeEnum.IdolSuit)
+                        if (cards[0][i].Type == Data.JsonModels.TypeEnum.Character)
                         {
                             var charmodel =
                                 new CharacterCardModel(new ClothingCardModel(cards[0][i]),
@@ -281,13 +281,13 @@ namespace VivaLauncher
                                 model.VersionLadder = APIVersion.VersionLadder;
                                 model.HotfixLadder = APIVersion.HotfixLadder;
                                 model.IsInstalled = false;
-                                model.Type = GameVersionModel.GameVersionType.VIVA;
+                                model.Type = GameVersionModel.GameVersionType.Release;
                                 await context.AvailableGameVersions.AddAsync(model);
                             }
                         }
                     }
                 }
-                catch (APIExceptions.ServerTimedOutException timeOutException)
+                catch (API.APIExceptions.ServerTimedOutException timeOutException)
                 {
                     // Only a server timeout is caught here; the error is shown modally and startup
                     // continues.

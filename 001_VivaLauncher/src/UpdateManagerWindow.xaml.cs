@@ -29,7 +29,7 @@ namespace VivaLauncher
     public partial class UpdateManagerWindow : Window
     {
         // The persistent data file
-        private PersistentData Persistant;
+        private Configuration.PersistentData Persistant;
 
         bool AutoUpdate { get; set; }
 
@@ -46,11 +46,11 @@ namespace VivaLauncher
             // Read in necessary information, start with the persistent data file
             if (File.Exists(DirInfo.PersistentDir.Value))
             {
-                Persistant = JsonConvert.DeserializeObject<PersistentData>(File.ReadAllText(DirInfo.PersistentDir.Value));
+                Persistant = JsonConvert.DeserializeObject<Configuration.PersistentData>(File.ReadAllText(DirInfo.PersistentDir.Value));
             }
             else
             {
-                Persistant = new PersistentData();
+                Persistant = new Configuration.PersistentData();
                 Persistant.GameUpdateChecks = true;
                 File.WriteAllText(DirInfo.PersistentDir.Value, JsonConvert.SerializeObject(Persistant, Formatting.Indented));
             }

@@ -43,7 +43,7 @@ namespace VivaLauncher.API
         public APIHandler(MainWindow window)
         {
             _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + PersistentData.ReadFromFile().APISegmentType + "/");
+            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/");
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _WebClient = new WebClient();
             MainWindow = window;
@@ -52,7 +52,7 @@ namespace VivaLauncher.API
         public APIHandler()
         {
             _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + PersistentData.ReadFromFile().APISegmentType + "/");
+            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/");
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _WebClient = new WebClient();
         }
@@ -265,7 +265,7 @@ namespace VivaLauncher.API
         public async Task<Tuple<bool, APIVersion>> RedeemCodeAsync(string code)
         {
             HttpClient _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + PersistentData.ReadFromFile().APISegmentType + "/");
+            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/");
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _HttpClient.DefaultRequestHeaders.Add("Verify", code);
             WebClient _WebClient = new WebClient();
@@ -293,7 +293,7 @@ namespace VivaLauncher.API
         {
             HttpRequestMessage sendData = new HttpRequestMessage();
             sendData.Method = HttpMethod.Post;
-            sendData.RequestUri = new Uri($"https://game-portal.example/" + PersistentData.ReadFromFile().APISegmentType + "/dlcount");
+            sendData.RequestUri = new Uri($"https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/dlcount");
             sendData.Headers.Add("key", "unknownsystem");
             sendData.Headers.Add("version", versionName.Replace("Viva Project ", ""));
             await _HttpClient.SendAsync(sendData);

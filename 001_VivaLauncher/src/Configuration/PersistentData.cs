@@ -134,19 +134,19 @@ namespace VivaLauncher.Configuration
 
         public static PersistentData ReadFromFile()
         {
-            if (!System.IO.Directory.Exists(Utils.DirInfo.PersistentDir.Value))
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Utils.DirInfo.PersistentDir.Value));
+            if (!System.IO.Directory.Exists(DirInfo.PersistentDir.Value))
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DirInfo.PersistentDir.Value));
 
-            if (System.IO.File.Exists(Utils.DirInfo.PersistentDir.Value))
+            if (System.IO.File.Exists(DirInfo.PersistentDir.Value))
             {
-                return ReadFromJson(System.IO.File.ReadAllText(Utils.DirInfo.PersistentDir.Value));
+                return ReadFromJson(System.IO.File.ReadAllText(DirInfo.PersistentDir.Value));
             }
             else
             {
                 PersistentData persistentData = new PersistentData()
                 {
                     GameUpdateChecks = true,
-                    GameInstallDirectory = Utils.DirInfo.ExecutablesDir.Value,
+                    GameInstallDirectory = DirInfo.ExecutablesDir.Value,
                     IsFirstStart = true,
                     LauncherUpdateChecks = true,
                     SelectedVersionOnStartup = string.Empty
@@ -163,7 +163,7 @@ namespace VivaLauncher.Configuration
 
         public void SaveDataToFile()
         {
-            System.IO.File.WriteAllText(Utils.DirInfo.PersistentDir.Value, JsonConvert.SerializeObject(this, Formatting.Indented));
+            System.IO.File.WriteAllText(DirInfo.PersistentDir.Value, JsonConvert.SerializeObject(this, Formatting.Indented));
         }
 
         #endregion Public methods

@@ -20,6 +20,11 @@ namespace Data.DbModels
 
 		public string Code { get; set; }
 
+        /// <summary>
+        /// True when the installed version has a Cards folder beside its executable.
+        /// </summary>
+        public bool IsCardCompatible => LocalExePath != null && System.IO.Directory.Exists(LocalExePath + "\\Cards");
+
         public enum GameVersionType
         {
             Release,

@@ -138,13 +138,13 @@ namespace VivaLauncher.API.CardManager
                 var response = CardResponse.CardResponseFromJson(await httpClient.GetStringAsync(_apiEndpoint));
                 var characters = new List<CharacterCardModel>();
                 var skins = new List<CharacterSkinCardModel>();
-                // response[0] holds character entries in pairs, with each CharacterCard entry
+                // response[0] holds character entries in pairs, with each Character entry
                 // followed by its skin. For [charA, skinA, charB, skinB], i = 0 and i = 2 give
                 // characters from charA and charB and skins from skinA and skinB; i = 1 and i = 3
-                // are passed over because their type is not CharacterCard.
+                // are passed over because their type is not Character.
                 for (var i = 0; i < response[0].Length; i++)
                 {
-                    if (response[0][i].Type == TypeEnum.CharacterCard)
+                    if (response[0][i].Type == TypeEnum.Character)
                     {
                         try
                         {
