@@ -48,6 +48,8 @@ namespace Data.JsonModels
             DateParseHandling = DateParseHandling.None,
             Converters =
             {
+                TypeEnumConverter.Singleton,
+                CategoryConverter.Singleton,
                 new IsoDateTimeConverter { DateTimeStyles = DateTimeStyles.AssumeUniversal }
             }
         };
