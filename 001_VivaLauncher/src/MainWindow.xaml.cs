@@ -382,7 +382,7 @@ namespace VivaLauncher
             string executablesDir = DirInfo.ExecutablesDir.Value;
             try
             {
-                Process.Start(executablesDir);
+                Process.Start(new ProcessStartInfo(executablesDir) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -415,7 +415,7 @@ namespace VivaLauncher
         [Obsolete("Updates should be handled through the Update Manager window", false)]
         private async void UpdateButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            using (UpdateManager mgr = new UpdateManager("https://launcher-updates.example/Launcher/Updates/"))
+            using (UpdateManager mgr = new UpdateManager(ServerAddress.Resolve("https://launcher-updates.example/Launcher/Updates/")))
             {
                 try
                 {

@@ -42,19 +42,12 @@ namespace VivaLauncher
             var tuple = await API.RedeemCodeAsync(CodeTextBox.Text);
 
 
-            List<AvailableGameVersion> unFilteredResults;
+            Data.DbModels.GameVersionModel results;
 
-            if (File.Exists(DirInfo.AvailableBetaDir.Value))
+            using (VivaDbContext context = new VivaDbContext())
             {
-                unFilteredResults =
-                    JsonConvert.DeserializeObject<List<AvailableGameVersion>>(File.ReadAllText(DirInfo.AvailableBetaDir.Value));
+                results = context.AvailableGameVersions.Find(tuple?.Item2?.VersionName);
             }
-            else
-            {
-                unFilteredResults = new List<AvailableGameVersion>();
-            }
-
-            var results = unFilteredResults.Where(item => item?.VersionName == tuple?.Item2?.VersionName).FirstOrDefault();
 
             if (results == null)
             {

@@ -80,12 +80,12 @@ namespace VivaLauncher
 
         private void AppdataButton_OnClick(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(DirInfo.AppdataDir.Value);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(DirInfo.AppdataDir.Value) { UseShellExecute = true });
         }
 
         private void BitbucketButton_OnClicked(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://bitbucket.org/example-user/example-launcher/issues");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://bitbucket.org/example-user/example-launcher/issues") { UseShellExecute = true });
         }
     }
 }

@@ -93,7 +93,7 @@ namespace VivaLauncher
                     // The API path segment is taken by reading the settings file again rather than
                     // from the config object above.
                     var response = await httpClient.GetStringAsync(
-                        $"https://api.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards");
+                        ServerAddress.Resolve($"https://api.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards"));
                     // The result is indexed by group: index 1 holds clothing cards, all of which
                     // are wrapped below, and index 0 holds the character entries.
                     var cards = Data.JsonModels.CardResponse.CardResponseFromJson(response);
@@ -402,7 +402,7 @@ namespace VivaLauncher
             /// </summary>
             public async Task<UpdateInfo> CheckForUpdates()
             {
-                using (var manager = new UpdateManager(@"https://launcher.example/Launcher/Updates/"))
+                using (var manager = new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
                 {
                     try
                     {
@@ -419,7 +419,7 @@ namespace VivaLauncher
 
             public async Task DownloadUpdates(UpdateInfo updates)
             {
-                using (var manager = new UpdateManager(@"https://launcher.example/Launcher/Updates/"))
+                using (var manager = new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
                 {
                     var sendUpdateProgress = new Action<int>(SendUpdateBarEvent);
                     await manager.DownloadReleases(updates.ReleasesToApply, sendUpdateProgress);
@@ -430,7 +430,7 @@ namespace VivaLauncher
 
             public async Task ApplyUpdates(UpdateInfo updates)
             {
-                using (var manager = new UpdateManager(@"https://launcher.example/Launcher/Updates/"))
+                using (var manager = new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
                 {
                     await manager.ApplyReleases(updates, new Action<int>(SendUpdateBarEvent));
 

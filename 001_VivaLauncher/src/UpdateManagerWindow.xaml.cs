@@ -77,10 +77,14 @@ namespace VivaLauncher
             LatestVersionLabel.Content = "Checking...";
 
             // Apply settings. Most of the time the UI radio buttons will be off from default
-            if (Persistant.GameUpdateChecks)
+            if (Persistant.LauncherUpdateChecks)
             {
                 AutoUpdateRadioOn.IsChecked = true;
                 AutoUpdateRadioOff.IsChecked = false;
+            }
+            else
+            {
+                AutoUpdateRadioOff.IsChecked = true;
             }
 
             // Check for updates
@@ -100,7 +104,7 @@ namespace VivaLauncher
             Log("Checking for update...");
 
             using (var manager =
-                new UpdateManager(@"https://launcher.example/Launcher/Updates/"))
+                new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
             {
                 try
                 {
@@ -131,7 +135,7 @@ namespace VivaLauncher
             // the exception is caught inside.
             button.IsEnabled = false;
             using (var manager =
-                new UpdateManager(@"https://launcher.example/Launcher/Updates/"))
+                new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
             {
                 try
                 {
@@ -166,7 +170,7 @@ namespace VivaLauncher
         {
             Log("Fetching updates...");
             using (var manager =
-                new UpdateManager(@"https://launcher.example/Launcher/Updates/"))
+                new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
             {
                 try
                 {

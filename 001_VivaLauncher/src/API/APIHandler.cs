@@ -43,7 +43,7 @@ namespace VivaLauncher.API
         public APIHandler(MainWindow window)
         {
             _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/");
+            _HttpClient.BaseAddress = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/"));
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _WebClient = new WebClient();
             MainWindow = window;
@@ -52,7 +52,7 @@ namespace VivaLauncher.API
         public APIHandler()
         {
             _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/");
+            _HttpClient.BaseAddress = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/"));
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _WebClient = new WebClient();
         }
@@ -165,9 +165,9 @@ namespace VivaLauncher.API
                 {
                     UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                     string path = Uri.UnescapeDataString(uri.Path);
-                    if (!File.Exists(path.Replace("VivaLauncher.exe", "7z.dll")))
-                        await _WebClient.DownloadFileTaskAsync(new Uri("https://downloads.example/launcher/updates/7z.dll"), "7z.dll");
-                    SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.exe", "7z.dll"));
+                    if (!File.Exists(path.Replace("VivaLauncher.dll", "7z.dll")))
+                        await _WebClient.DownloadFileTaskAsync(new Uri(ServerAddress.Resolve("https://downloads.example/launcher/updates/7z.dll")), "7z.dll");
+                    SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.dll", "7z.dll"));
                     MainWindow.Dispatcher.Invoke(() =>
                     {
                         mainWindow.MainProgressBarLabel.Content = "Extracting/Decrypting...";
@@ -224,9 +224,9 @@ namespace VivaLauncher.API
                 {
                     UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                     string path = Uri.UnescapeDataString(uri.Path);
-                    if (!File.Exists(path.Replace("VivaLauncher.exe", "7z.dll")))
-                        await _WebClient.DownloadFileTaskAsync(new Uri("https://downloads.example/launcher/updates/7z.dll"), "7z.dll");
-                    SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.exe", "7z.dll"));
+                    if (!File.Exists(path.Replace("VivaLauncher.dll", "7z.dll")))
+                        await _WebClient.DownloadFileTaskAsync(new Uri(ServerAddress.Resolve("https://downloads.example/launcher/updates/7z.dll")), "7z.dll");
+                    SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.dll", "7z.dll"));
                     try
                     {
                         using (SevenZipExtractor extractor = new SevenZipExtractor(stream))
@@ -265,7 +265,7 @@ namespace VivaLauncher.API
         public async Task<Tuple<bool, APIVersion>> RedeemCodeAsync(string code)
         {
             HttpClient _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/");
+            _HttpClient.BaseAddress = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/"));
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _HttpClient.DefaultRequestHeaders.Add("Verify", code);
             WebClient _WebClient = new WebClient();
@@ -293,7 +293,7 @@ namespace VivaLauncher.API
         {
             HttpRequestMessage sendData = new HttpRequestMessage();
             sendData.Method = HttpMethod.Post;
-            sendData.RequestUri = new Uri($"https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/dlcount");
+            sendData.RequestUri = new Uri(ServerAddress.Resolve($"https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/dlcount"));
             sendData.Headers.Add("key", "unknownsystem");
             sendData.Headers.Add("version", versionName.Replace("Viva Project ", ""));
             await _HttpClient.SendAsync(sendData);

@@ -35,7 +35,7 @@ namespace VivaLauncher.API.CardManager
         /// Built once per window from the persisted API segment type, so a changed setting only
         /// affects windows created afterwards.
         /// </summary>
-        private string _apiEndpoint = $"https://card-catalog.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards";
+        private string _apiEndpoint = ServerAddress.Resolve($"https://card-catalog.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards");
         /// <summary>
         /// These three arrays are filled, sorted by FullName, in Window_OnLoaded and stay null
         /// until the catalogue has loaded.

@@ -283,7 +283,7 @@ namespace VivaLauncher.API.CardManager.Controls
                             try
                             {
                                 characterFile = GetCardFilePath("Characters", CharacterCard.GetCardFileNameWithExtension());
-                                skinFile = GetCardFilePath("Skins", CharacterCard.GetCardFileNameWithExtension());
+                                skinFile = GetCardFilePath("Skins", AssociatedSkinCard.GetCardFileNameWithExtension());
                                 // Character and skin download in sequence on one client; a failure
                                 // in either skips the database writes.
                                 await client.DownloadAsync(CharacterCard.DirectDownloadUri, characterFile);
