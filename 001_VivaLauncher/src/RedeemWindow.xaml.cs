@@ -1,11 +1,7 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using VivaLauncher.API;
-using System.IO;
-using Newtonsoft.Json;
 
 namespace VivaLauncher
 {

@@ -40,7 +40,7 @@ while (true)
     catch (Exception ex)
     {
         Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} failed: {ex.Message}");
-        try { Send(context.Response, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message)); } catch (ObjectDisposedException) { }
+        try { SendText(context.Response, "text/plain", ex.Message, 500); } catch (ObjectDisposedException) { }
     }
 }
 
@@ -68,7 +68,7 @@ void Answer(HttpListenerContext context)
         string version = request.Headers["version"];
         if (string.IsNullOrEmpty(version) || request.Headers["key"] == null)
         {
-            Send(context.Response, 400, "text/plain", Encoding.UTF8.GetBytes("version and key headers required"));
+            SendText(context.Response, "text/plain", "version and key headers required", 400);
             return;
         }
         int count = downloadCounts.AddOrUpdate(version, 1, (_, old) => old + 1);
@@ -99,18 +99,18 @@ void Answer(HttpListenerContext context)
     }
     else
     {
-        Send(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
+        SendText(context.Response, "text/plain", "Not found", 404);
     }
 }
 
 string ReadJson(string name) => File.ReadAllText(Path.Combine(data, name)).Replace("{base}", baseAddress);
 
-void SendText(HttpListenerResponse response, string type, string text) => Send(response, 200, type, Encoding.UTF8.GetBytes(text));
+void SendText(HttpListenerResponse response, string type, string text, int status = 200) => Send(response, status, type, Encoding.UTF8.GetBytes(text));
 
 void SendFile(HttpListenerResponse response, string path)
 {
     if (Path.GetFileName(path) != Path.GetFileName(Path.GetFullPath(path)) || !File.Exists(path))
-        Send(response, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
+        SendText(response, "text/plain", "Not found", 404);
     else
         Send(response, 200, "application/octet-stream", File.ReadAllBytes(path));
 }
