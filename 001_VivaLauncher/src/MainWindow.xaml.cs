@@ -164,10 +164,25 @@ namespace VivaLauncher
                 // and index 0 is that newest entry.
                 IEnumerable<GameVersionModel> sortedVersions = versions.OrderBy(x => x.Type).ThenBy(x => x.VersionLadder).ThenBy(x => x.HotfixLadder);
 
+                // A stored beta whose code the service no longer accepts is deleted when the saved
+                // RemoveDepreciatedBetas setting is on, and otherwise stays in the table but is left
+                // out of the drop-down. Release rows are not checked.
                 foreach (GameVersionModel version in sortedVersions.Reverse())
                 {
+                    if (version.Type == GameVersionModel.GameVersionType.Beta && !await API.CheckForVersionRemovalsAsync(version.Code))
+                    {
+                        if (Configuration.PersistentData.ReadFromFile().RemoveDepreciatedBetas)
+                        {
+                            context.AvailableGameVersions.Remove(version);
+                        }
+
+                        continue;
+                    }
+
                     VersionDropDown.Items.Add(version);
                 }
+
+                await context.SaveChangesAsync();
 
                 VersionDropDown.SelectedIndex = 0;
             }

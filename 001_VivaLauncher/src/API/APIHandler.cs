@@ -121,7 +121,9 @@ namespace VivaLauncher.API
             _HttpClient.DefaultRequestHeaders.Clear();
             _HttpClient.DefaultRequestHeaders.Add("Verify", code);
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
-            if (await (await _HttpClient.GetAsync("downloads")).Content.ReadAsStringAsync() == "Incorrect verification key!")
+            string response = await (await _HttpClient.GetAsync("downloads")).Content.ReadAsStringAsync();
+            _HttpClient.DefaultRequestHeaders.Remove("Verify");
+            if (response == "Incorrect verification key!")
             {
                 return false;
             }
