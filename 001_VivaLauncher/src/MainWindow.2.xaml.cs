@@ -92,7 +92,7 @@ namespace VivaLauncher
             else
                 Persistent = PersistentData.ReadFromFile();
 
-            // A failure while building the XAML tree is handed to ErrorWindow and the constructor
+            // A failure while building the XAML tree is shown in an ErrorWindow and the constructor
             // still returns.
             try
             {
@@ -101,6 +101,7 @@ namespace VivaLauncher
             catch (Exception e)
             {
                 var errorWindow = new ErrorWindow(e);
+                errorWindow.ShowDialog();
             }
         }
 

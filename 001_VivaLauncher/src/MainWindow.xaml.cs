@@ -97,15 +97,15 @@ namespace VivaLauncher
                 Persistent = Configuration.PersistentData.ReadFromFile();
             }
 
-            // If InitializeComponent throws, the exception goes to an ErrorWindow and construction
-            // still finishes.
+            // If InitializeComponent throws, the exception is shown in an ErrorWindow and
+            // construction still finishes.
             try
             {
                 InitializeComponent();
             }
             catch (Exception ex)
             {
-                new ErrorWindow(ex);
+                new ErrorWindow(ex).ShowDialog();
             }
         }
 
@@ -196,6 +196,7 @@ namespace VivaLauncher
         private async void _redeemWindow_OnCodeRedeemed(object sender, RedeemedEventArgs e)
         {
             await API.AddRedeemedBeta(e.ApiVersion, e.Code, this);
+            CheckSelectedVersion();
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace VivaLauncher
             }
             catch (Exception e)
             {
-                new ErrorWindow(e);
+                new ErrorWindow(e).ShowDialog();
             }
 
         }
@@ -98,7 +98,7 @@ namespace VivaLauncher
                 var gameUpdates = API.CheckForGameUpdates();
                 if (gameUpdates is null)
                 {
-                    List<InstalledGameVersion> installed = JsonConvert.DeserializeObject<List<InstalledGameVersion>>(File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Resources\InstalledVersions.json"));
+                    List<InstalledGameVersion> installed = File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Resources\InstalledVersions.json") ? JsonConvert.DeserializeObject<List<InstalledGameVersion>>(File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Resources\InstalledVersions.json")) : new List<InstalledGameVersion>();
                     if (installed.Count() == 0)
                     {
                         VersionDropDown.Text = "No versions";
@@ -120,6 +120,7 @@ namespace VivaLauncher
                     {
                         var betas = JsonConvert.DeserializeObject<List<AvailableGameVersion>>(
                             File.ReadAllText(DirInfo.AvailableBetaDir.Value));
+                        List<AvailableGameVersion> newBetaList = new List<AvailableGameVersion>(betas);
                         foreach (var beta in betas)
                         {
                             if (await API.CheckForVersionRemovalsAsync(beta.Code) == true)
@@ -130,7 +131,6 @@ namespace VivaLauncher
                             {
                                 if (Persistent.RemoveDepreciatedBetas)
                                 {
-                                    List<AvailableGameVersion> newBetaList = new List<AvailableGameVersion>(betas);
                                     newBetaList.Remove(beta);
                                     File.WriteAllText(DirInfo.AvailableBetaDir.Value,
                                         JsonConvert.SerializeObject(newBetaList, Formatting.Indented));
@@ -192,7 +192,7 @@ namespace VivaLauncher
             //Get normal installations next
             if (gameUpdates is null)
             {
-                List<InstalledGameVersion> installed = JsonConvert.DeserializeObject<List<InstalledGameVersion>>(File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Resources\InstalledVersions.json"));
+                List<InstalledGameVersion> installed = File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Resources\InstalledVersions.json") ? JsonConvert.DeserializeObject<List<InstalledGameVersion>>(File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VivaLauncher\Resources\InstalledVersions.json")) : new List<InstalledGameVersion>();
                 if (installed.Count() == 0)
                 {
                     VersionDropDown.Text = "No versions";
@@ -221,6 +221,8 @@ namespace VivaLauncher
             AvailableGameVersions = availableVersions.ToArray();
             VersionDropDown.SelectedIndex = 0;
             DisableVersionCheck = false;
+            if (VersionDropDown.SelectedItem != null)
+                VersionDropDown_OnSelectionChanged(VersionDropDown, null);
         }
 
         private async void _redeemWindow_OnCodeRedeemed(object sender, RedeemedEventArgs e)
@@ -240,8 +242,10 @@ namespace VivaLauncher
         {
             CardManagerWindow cardManager = new CardManagerWindow();
             string selectedVersion = VersionDropDown.Items[VersionDropDown.SelectedIndex].ToString();
-            var game = AvailableGameVersions.Where(item => item.VersionName == selectedVersion);
-            cardManager.SetCurrentVersion(game.First());
+            var game = AvailableGameVersions?.Where(item => item.VersionName == selectedVersion).FirstOrDefault();
+            if (game == null)
+                return;
+            cardManager.SetCurrentVersion(game);
             cardManager.Show();
         }
 
@@ -290,7 +294,7 @@ namespace VivaLauncher
 
             //Check if game is installed
             if (File.Exists(DirInfo.ExecutablesDir.Value + "\\" +
-                            AvailableGameVersions[VersionDropDown.SelectedIndex].VersionName + "\\vivaproject.exe"))
+                            VersionDropDown.SelectedItem.ToString() + "\\vivaproject.exe"))
             {
 
 
@@ -368,7 +372,7 @@ namespace VivaLauncher
                 }
                 else
                 {
-                    await API.InstallGameVersionAsync(AvailableGameVersions[VersionDropDown.SelectedIndex],
+                    await API.InstallGameVersionAsync(c.First(),
                         MainProgressBar, MainProgressBarLabel);
                 }
 
@@ -418,7 +422,7 @@ namespace VivaLauncher
         [Obsolete("Updates should be handled through the Update Manager window")]
         async void UpdateButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            using (var mgr = new UpdateManager(@"http://updates.example/Launcher/Updates/"))
+            using (var mgr = new UpdateManager(@"https://updates.example/Launcher/Updates/"))
             {
                 // Check for updates
                 try

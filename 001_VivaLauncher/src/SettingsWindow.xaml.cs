@@ -50,7 +50,7 @@ namespace VivaLauncher
 
                 GameInstallDirectorylabel.Content = dialog.SelectedPath;
                 GameInstallDirectorylabel.ToolTip = 
-                    $"Game executable path at: {DirInfo.ExecutablesDir.Value}\\[VersionName]\\vivaproject.exe";
+                    $"Game executable path at: {dialog.SelectedPath}\\[VersionName]\\vivaproject.exe";
                 Configuration.PersistentData.ReadFromFile().GameInstallDirectory = dialog.SelectedPath;
             }
 

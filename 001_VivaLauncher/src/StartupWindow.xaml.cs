@@ -89,11 +89,25 @@ namespace VivaLauncher
                     // database does not exist yet.
                     await context.Database.EnsureCreatedAsync();
 
-                    var httpClient = new HttpClient();
+                    using var httpClient = new HttpClient();
                     // The API path segment is taken by reading the settings file again rather than
-                    // from the config object above.
-                    var response = await httpClient.GetStringAsync(
-                        ServerAddress.Resolve($"https://api.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards"));
+                    // from the config object above. When the cards cannot be fetched the new
+                    // database is deleted again, so the migration runs on the next start, and the
+                    // launcher closes after showing the error.
+                    string response;
+                    try
+                    {
+                        response = await httpClient.GetStringAsync(
+                            ServerAddress.Resolve($"https://api.example/{Configuration.PersistentData.ReadFromFile().APISegmentType}/cards"));
+                    }
+                    catch (HttpRequestException exception)
+                    {
+                        await context.Database.EnsureDeletedAsync();
+                        ErrorWindow errorWindow = new ErrorWindow(exception);
+                        errorWindow.ShowDialog();
+                        Environment.Exit(1);
+                        return;
+                    }
                     // The result is indexed by group: index 1 holds clothing cards, all of which
                     // are wrapped below, and index 0 holds the character entries.
                     var cards = Data.JsonModels.CardResponse.CardResponseFromJson(response);

@@ -54,7 +54,7 @@ namespace VivaLauncher
             CurrentVersionLabel.Content = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             LatestVersionLabel.Content = "Checking...";
-            if (Persistant.GameUpdateChecks)
+            if (Persistant.LauncherUpdateChecks)
             {
                 AutoUpdateRadioOn.IsChecked = true;
                 AutoUpdateRadioOff.IsChecked = false;
@@ -122,7 +122,7 @@ namespace VivaLauncher
                 catch (Exception e)
                 {
                     Log("An error occurred while checking for updates");
-                    new ErrorWindow(e);
+                    new ErrorWindow(e).Show();
                 }
             }
 
@@ -160,7 +160,7 @@ namespace VivaLauncher
                 catch (Exception e)
                 {
                     Log("An error occurred while checking for updates");
-                    new ErrorWindow(e);
+                    new ErrorWindow(e).Show();
                 }
             }
         }

@@ -156,6 +156,7 @@ namespace VivaLauncher
                 {
                     Log("An error occurred while checking for updates");
                     ErrorWindow errorWindow = new ErrorWindow(exception);
+                    errorWindow.Show();
                 }
             }
             button.IsEnabled = true;
@@ -195,6 +196,7 @@ namespace VivaLauncher
                 {
                     Log("An error occurred while checking for updates");
                     ErrorWindow errorWindow = new ErrorWindow(exception);
+                    errorWindow.Show();
                 }
             }
         }

@@ -38,8 +38,7 @@ namespace VivaLauncher.API
             if (File.Exists(DirInfo.AvailableBetaDir.Value))
             {
                 List<AvailableGameVersion> beta = JsonConvert.DeserializeObject<List<AvailableGameVersion>>(File.ReadAllText(DirInfo.AvailableBetaDir.Value));
-                beta.Add(new AvailableGameVersion(version, code));
-                beta.Reverse();
+                beta.Insert(0, new AvailableGameVersion(version, code));
                 File.WriteAllText(DirInfo.AvailableBetaDir.Value, JsonConvert.SerializeObject(beta, Newtonsoft.Json.Formatting.Indented));
             }
             else
@@ -133,6 +132,7 @@ namespace VivaLauncher.API
             {
                 ErrorWindow errorWindow = new ErrorWindow(e);
                 errorWindow.ShowDialog();
+                return AvaliableVersions;
             }
             try
             {
@@ -180,6 +180,7 @@ namespace VivaLauncher.API
             _HttpClient.DefaultRequestHeaders.Add("Verify", code);
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             string json = await (await _HttpClient.GetAsync("/api/downloads")).Content.ReadAsStringAsync();
+            _HttpClient.DefaultRequestHeaders.Remove("Verify");
             if (json == "Incorrect verification key!" )
             {
                 return false;
@@ -214,20 +215,22 @@ namespace VivaLauncher.API
         {
             mainWindow.MainProgressBar.Visibility = Visibility.Visible;
             mainWindow.MainProgressBarLabel.Visibility = Visibility.Visible;
-            _WebClient.DownloadProgressChanged += (s, e) =>
+            DownloadProgressChangedEventHandler progressChanged = (s, e) =>
             {
                 mainWindow.MainProgressBar.Maximum = e.TotalBytesToReceive;
                 mainWindow.MainProgressBar.Value = e.BytesReceived;
                 mainWindow.MainProgressBarLabel.Content = $"{FormatSize(e.BytesReceived)}/{FormatSize(e.TotalBytesToReceive)} ({e.ProgressPercentage}%)";
             };
+            _WebClient.DownloadProgressChanged += progressChanged;
             await _WebClient.DownloadFileTaskAsync(version.DirectDownloadUri, Path.GetTempPath() + version.VersionName + ".rar");
+            _WebClient.DownloadProgressChanged -= progressChanged;
             using (var stream = File.OpenRead(Path.GetTempPath() + version.VersionName + ".rar"))
             {
                 UriBuilder uri = new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
                 string path = Uri.UnescapeDataString(uri.Path);
                 if (!File.Exists(path.Replace("VivaLauncher.exe", "7z.dll")))
                 {
-                    await _WebClient.DownloadFileTaskAsync(new Uri("http://files.example/updates/7z.dll"), "7z.dll");
+                    await _WebClient.DownloadFileTaskAsync(new Uri("https://files.example/updates/7z.dll"), path.Replace("VivaLauncher.exe", "7z.dll"));
                 }
                 SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.exe", "7z.dll"));
 
@@ -251,6 +254,7 @@ namespace VivaLauncher.API
                     selectedVersion.LocalExePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\Game\\" + ConformVersionDirName(selectedVersion.VersionName) + "\\vivaproject.exe";
                     newList.Insert(index, selectedVersion);
                     File.WriteAllText(DirInfo.AvailableBetaDir.Value, JsonConvert.SerializeObject(newList, Newtonsoft.Json.Formatting.Indented));
+                    stream.Dispose();
                     File.Delete(Path.GetTempPath() + version.VersionName + ".rar");
                     mainWindow.MainProgressBar.Visibility = Visibility.Hidden;
                     mainWindow.MainProgressBarLabel.Visibility = Visibility.Hidden;
@@ -286,13 +290,15 @@ namespace VivaLauncher.API
             _label = label;
             _progressBar = bar;
             label.Visibility = Visibility.Visible;
-            _WebClient.DownloadProgressChanged += (s, e) =>
+            DownloadProgressChangedEventHandler progressChanged = (s, e) =>
             {
                 bar.Maximum = e.TotalBytesToReceive;
                 bar.Value = e.BytesReceived;
                 label.Content = $"{FormatSize(e.BytesReceived)}/{FormatSize(e.TotalBytesToReceive)} ({e.ProgressPercentage}%)";
             };
+            _WebClient.DownloadProgressChanged += progressChanged;
             await _WebClient.DownloadFileTaskAsync(version.DirectDownloadUri, Path.GetTempPath() + version.VersionName + ".rar");
+            _WebClient.DownloadProgressChanged -= progressChanged;
             label.Content = "Extracting: ....";
             using (var stream = File.OpenRead(Path.GetTempPath() + version.VersionName + ".rar"))
             {
@@ -300,7 +306,7 @@ namespace VivaLauncher.API
                 string path = Uri.UnescapeDataString(uri.Path);
                 if (!File.Exists(path.Replace("VivaLauncher.exe", "7z.dll")))
                 {
-                    await _WebClient.DownloadFileTaskAsync(new Uri("http://files.example/updates/7z.dll"), "7z.dll");
+                    await _WebClient.DownloadFileTaskAsync(new Uri("https://files.example/updates/7z.dll"), path.Replace("VivaLauncher.exe", "7z.dll"));
                 }
                 SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.exe", "7z.dll"));
 
@@ -335,6 +341,7 @@ namespace VivaLauncher.API
                     selectedVersion.LocalExePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\Game\\" + ConformVersionDirName(selectedVersion.VersionName) + "\\vivaproject.exe";
                     newList.Insert(index, selectedVersion);
                     File.WriteAllText(DirInfo.AvailableVersionsDir.Value, JsonConvert.SerializeObject(newList, Newtonsoft.Json.Formatting.Indented));
+                    stream.Dispose();
                     File.Delete(Path.GetTempPath() + version.VersionName + ".rar");
                     await Task.Delay(1000);
                     label.Content = "Ready";
@@ -358,13 +365,13 @@ namespace VivaLauncher.API
         /// <returns></returns>
         public async Task<Tuple<bool, APIVersion>> RedeemCodeAsync(string code)
         {
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             httpClient.BaseAddress = new Uri("https://portal.example");
             httpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             httpClient.DefaultRequestHeaders.Add("Verify", code);
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
             webClient.Headers.Add("Verify", code);
-            string json = await (await httpClient.GetAsync("/api/downloads")).Content.ReadAsStringAsync();
+            string json = await (await httpClient.GetAsync("/api/downloads").ConfigureAwait(false)).Content.ReadAsStringAsync().ConfigureAwait(false);
             if (json == "Incorrect verification key!")
             {
                 return new Tuple<bool, APIVersion>(false, null);
@@ -383,7 +390,7 @@ namespace VivaLauncher.API
                 return new Tuple<bool, APIVersion>(false, null);
             }
 
-            Tuple<bool, APIVersion> response = await RedeemCodeAsync(version.Code);
+            Tuple<bool, APIVersion> response = await RedeemCodeAsync(version.Code).ConfigureAwait(false);
             if (response.Item1 == true)
             {
                 if (response.Item2.HotfixLadder > version.HotfixLadder)
@@ -401,7 +408,7 @@ namespace VivaLauncher.API
             {
                 return new Tuple<bool, APIVersion>(false, null);
             }
-            return new Tuple<bool, APIVersion>(false, null);
+            return new Tuple<bool, APIVersion>(true, response.Item2);
         }
 
         public async void ApplyBetaHotfixAsync(APIVersion version)

@@ -157,18 +157,20 @@ namespace VivaLauncher.API
                 GameVersionModel model = await context.AvailableGameVersions.FindAsync(version.VersionName);
                 mainWindow.MainProgressBar.Visibility = Visibility.Visible;
                 mainWindow.MainProgressBarLabel.Visibility = Visibility.Visible;
-                _WebClient.DownloadProgressChanged += (s, e) =>
+                DownloadProgressChangedEventHandler progressChanged = (s, e) =>
                 {
                     mainWindow.MainProgressBar.Maximum = e.TotalBytesToReceive; mainWindow.MainProgressBar.Value = e.BytesReceived;
                     mainWindow.MainProgressBarLabel.Content = $"{FormatSize(e.BytesReceived)}/{FormatSize(e.TotalBytesToReceive)} ({e.ProgressPercentage}%)";
                 };
+                _WebClient.DownloadProgressChanged += progressChanged;
                 await _WebClient.DownloadFileTaskAsync(version.DirectDownloadUri, Path.GetTempPath() + version.VersionName + ".rar");
+                _WebClient.DownloadProgressChanged -= progressChanged;
                 using (Stream stream = File.OpenRead(Path.GetTempPath() + version.VersionName + ".rar"))
                 {
                     UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                     string path = Uri.UnescapeDataString(uri.Path);
                     if (!File.Exists(path.Replace("VivaLauncher.dll", "7z.dll")))
-                        await _WebClient.DownloadFileTaskAsync(new Uri(ServerAddress.Resolve("https://downloads.example/launcher/updates/7z.dll")), "7z.dll");
+                        await _WebClient.DownloadFileTaskAsync(new Uri(ServerAddress.Resolve("https://downloads.example/launcher/updates/7z.dll")), path.Replace("VivaLauncher.dll", "7z.dll"));
                     SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.dll", "7z.dll"));
                     MainWindow.Dispatcher.Invoke(() =>
                     {
@@ -191,6 +193,7 @@ namespace VivaLauncher.API
                         model.LocalExePath = path1.Remove(path1.LastIndexOf("\\")) + "\\" + version.VersionName;
                         model.IsInstalled = true;
                         version.IsInstalled = true;
+                        stream.Dispose();
                         File.Delete(Path.GetTempPath() + version.VersionName + ".rar");
                         mainWindow.MainProgressBar.Visibility = Visibility.Hidden;
                         mainWindow.MainProgressBarLabel.Visibility = Visibility.Hidden;
@@ -215,19 +218,21 @@ namespace VivaLauncher.API
                 _label = label;
                 _progressBar = bar;
                 label.Visibility = Visibility.Visible;
-                _WebClient.DownloadProgressChanged += (s, e) =>
+                DownloadProgressChangedEventHandler progressChanged = (s, e) =>
                 {
                     bar.Maximum = e.TotalBytesToReceive; bar.Value = e.BytesReceived;
                     label.Content = $"{FormatSize(e.BytesReceived)}/{FormatSize(e.TotalBytesToReceive)} ({e.ProgressPercentage}%)";
                 };
+                _WebClient.DownloadProgressChanged += progressChanged;
                 await _WebClient.DownloadFileTaskAsync(version.DirectDownloadUri, Path.GetTempPath() + version.VersionName + ".rar");
+                _WebClient.DownloadProgressChanged -= progressChanged;
                 label.Content = "Extracting: ....";
                 using (Stream stream = File.OpenRead(Path.GetTempPath() + version.VersionName + ".rar"))
                 {
                     UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                     string path = Uri.UnescapeDataString(uri.Path);
                     if (!File.Exists(path.Replace("VivaLauncher.dll", "7z.dll")))
-                        await _WebClient.DownloadFileTaskAsync(new Uri(ServerAddress.Resolve("https://downloads.example/launcher/updates/7z.dll")), "7z.dll");
+                        await _WebClient.DownloadFileTaskAsync(new Uri(ServerAddress.Resolve("https://downloads.example/launcher/updates/7z.dll")), path.Replace("VivaLauncher.dll", "7z.dll"));
                     SevenZipBase.SetLibraryPath(path.Replace("VivaLauncher.dll", "7z.dll"));
                     try
                     {
@@ -244,6 +249,7 @@ namespace VivaLauncher.API
                         }
                         model.LocalExePath = path1.Remove(path1.LastIndexOf("\\")) + "\\" + version.VersionName;
                         model.IsInstalled = true;
+                        stream.Dispose();
                         File.Delete(Path.GetTempPath() + version.VersionName + ".rar");
                         await Task.Delay(1000);
                         label.Content = "Ready";
@@ -266,11 +272,11 @@ namespace VivaLauncher.API
 
         public async Task<Tuple<bool, APIVersion>> RedeemCodeAsync(string code)
         {
-            HttpClient _HttpClient = new HttpClient();
+            using HttpClient _HttpClient = new HttpClient();
             _HttpClient.BaseAddress = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/"));
             _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
             _HttpClient.DefaultRequestHeaders.Add("Verify", code);
-            WebClient _WebClient = new WebClient();
+            using WebClient _WebClient = new WebClient();
             _WebClient.Headers.Add("Verify", code);
             string json = await (await _HttpClient.GetAsync("downloads").ConfigureAwait(false)).Content.ReadAsStringAsync();
             if (json == "Incorrect verification key!")

@@ -58,6 +58,7 @@ namespace VivaLauncher.API.CardManager
         }
         public void SetCard(CharacterCard characterCard)
         {
+            Visibility = Visibility.Visible;
             CardInfoCanvas_CardNameLabel.Content = Path.GetFileNameWithoutExtension(characterCard.DirectDownloadUri.OriginalString);
             CardInfoCanvas_CardAuthorLabel.Content = $"By: {characterCard.Author}";
             CardInfoCanvas_CardVersionLabel.Content = $"Card Version: {characterCard.Version}";
@@ -80,6 +81,7 @@ namespace VivaLauncher.API.CardManager
         }
         public void SetCard(Card card)
         {
+            Visibility = Visibility.Visible;
             CardInfoCanvas_CardNameLabel.Content = Path.GetFileNameWithoutExtension(card.DirectDownloadUri.OriginalString);
             CardInfoCanvas_CardAuthorLabel.Content = $"By: {card.Author}";
             CardInfoCanvas_CardVersionLabel.Content = $"Card Version: {card.Version}";
@@ -179,7 +181,7 @@ namespace VivaLauncher.API.CardManager
             }
             else
             {
-                CheckCardIsInstalled(_Card);
+                _CardIsInstalled = CheckCardIsInstalled(_Card);
             }
 
             if (_CardIsInstalled)
@@ -236,7 +238,7 @@ namespace VivaLauncher.API.CardManager
             {
                 if (_CurrentCardType == CardType.Character)
                 {
-                    WebClient wc = new WebClient();
+                    using WebClient wc = new WebClient();
 
                     try
                     {
@@ -268,7 +270,7 @@ namespace VivaLauncher.API.CardManager
                 }
                 else
                 {
-                    WebClient wc = new WebClient();
+                    using WebClient wc = new WebClient();
 
                     try
                     {

@@ -192,7 +192,7 @@ namespace VivaLauncher.API.CardManager
             }
             catch (Exception ex)
             {
-                new ErrorWindow(ex);
+                new ErrorWindow(ex).Show();
             }
         }
         private void Window_OnSizeChanged(object sender, SizeChangedEventArgs e)
@@ -249,7 +249,7 @@ namespace VivaLauncher.API.CardManager
             // installedCardFileNames stays empty unless the installed filter is on.
             if (FilterBar.CardInstalledFilter)
             {
-                if (!File.Exists(DirInfo.AppdataDir.Value + "\\Resources\\InstalledClothingCards.json"))
+                if (!File.Exists(DirInfo.AppdataDir.Value + "\\Resources\\InstalledCharacterCards.json"))
                 {
                     List<string> writeOut = new List<string>();
                     File.WriteAllText(DirInfo.AppdataDir.Value + "\\Resources\\InstalledCharacterCards.json", JsonConvert.SerializeObject(writeOut.ToArray()));
@@ -257,7 +257,7 @@ namespace VivaLauncher.API.CardManager
                 }
                 else
                 {
-                    installedCardFileNames = JsonConvert.DeserializeObject<string[]>(File.ReadAllText(DirInfo.AppdataDir.Value + "\\Resources\\InstalledClothingCards.json"));
+                    installedCardFileNames = JsonConvert.DeserializeObject<string[]>(File.ReadAllText(DirInfo.AppdataDir.Value + "\\Resources\\InstalledCharacterCards.json"));
                 }
             }
 
@@ -322,7 +322,7 @@ namespace VivaLauncher.API.CardManager
             bool tmp;
             // All installed clothing rows are read once before the loop, and the checks below
             // compare against that array.
-            VivaDbContext ctx = new VivaDbContext();
+            using VivaDbContext ctx = new VivaDbContext();
 
             var clothingCards = ctx.InstalledClothingCards.ToArray();
 

@@ -54,7 +54,17 @@ namespace VivaLauncher.API.CardManager
 
             var client = new HttpClient();
 
-            var response = CardResponse.CardResponseFromJson(await (await client.GetAsync("https://cards.example/api/cards")).Content.ReadAsStringAsync());
+            CardResponse[][] response;
+            try
+            {
+                response = CardResponse.CardResponseFromJson(await (await client.GetAsync("https://cards.example/api/cards")).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+            }
+            catch (HttpRequestException exception)
+            {
+                new ErrorWindow(exception).Show();
+                Close();
+                return;
+            }
 
             for (int i = 0; i < response[0].Length; i++)
             {
@@ -80,6 +90,11 @@ namespace VivaLauncher.API.CardManager
 
         private async void SetCardImages(int cardSet, CardType type)
         {
+            // Slots are hidden first; SetCard shows each slot it fills, so on a short page or an
+            // empty list the slots past the last card stay hidden.
+            foreach (CardImageUC cardSpace in new[] { CardSpace1, CardSpace2, CardSpace3, CardSpace4, CardSpace5, CardSpace6, CardSpace7, CardSpace8, CardSpace9, CardSpace10, CardSpace11, CardSpace12 })
+                cardSpace.Visibility = Visibility.Hidden;
+
             if (type == CardType.Character)
             {
                 try

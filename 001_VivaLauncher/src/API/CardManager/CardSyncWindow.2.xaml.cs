@@ -63,7 +63,7 @@ namespace VivaLauncher.API.CardManager
             List<Card> ClothingCards = new List<Card>();
             List<CharacterCard> CharacterCards = new List<CharacterCard>();
 
-            var hp = new HttpClient();
+            using var hp = new HttpClient();
             var cs = VivaLauncher.API.Components.CardResponse.CardResponseFromJson(await (await hp.GetAsync("https://cards.example/api/cards")).Content.ReadAsStringAsync());
 
             for (int i = 0; i < cs[0].Length; i++)
@@ -86,6 +86,12 @@ namespace VivaLauncher.API.CardManager
             for (int i = 0; i < clothingCardsToSync.Length; i++)
             {
                 var card = ClothingCards.Where(item => item.DirectDownloadUri.OriginalString.Contains(clothingCardsToSync[i]));
+                // A recorded card that the catalogue no longer lists is skipped.
+                if (!card.Any())
+                {
+                    OverallProgresbar.Value++;
+                    continue;
+                }
 
                 OverallProgressLabel.Content = $"Syncing card {Path.GetFileNameWithoutExtension(card.First().DirectDownloadUri.OriginalString)} || {OverallProgresbar.Value}/{OverallProgresbar.Maximum}";
 
@@ -100,11 +106,20 @@ namespace VivaLauncher.API.CardManager
             for (int i = 0; i < characterCardsToSync.Length; i++)
             {
                 var card = CharacterCards.Where(item => item.DirectDownloadUri.OriginalString.Contains(characterCardsToSync[i]));
+                if (!card.Any())
+                {
+                    OverallProgresbar.Value += 2;
+                    continue;
+                }
 
                 OverallProgressLabel.Content = $"Syncing card {Path.GetFileNameWithoutExtension(card.First().DirectDownloadUri.OriginalString)} || {OverallProgresbar.Value}/{OverallProgresbar.Maximum}";
                 if(!File.Exists(DirInfo.ExecutablesDir.Value + $"\\{this.versionName}\\Cards\\Characters\\" + Path.GetFileNameWithoutExtension(card.First().DirectDownloadUri.OriginalString) + ".png") || !File.Exists(DirInfo.ExecutablesDir.Value + $"\\{this.versionName}\\Cards\\Skins\\" + Path.GetFileNameWithoutExtension(card.First().AssociatedSkinCard.DirectDownloadUri.OriginalString) + ".png"))
                 {
                     await DownloadCard(card.First());
+                }
+                else
+                {
+                    OverallProgresbar.Value += 2;
                 }
             }
 
@@ -114,7 +129,7 @@ namespace VivaLauncher.API.CardManager
 
         private async Task DownloadCard(Card card)
         {
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             client.DownloadProgressChanged += Client_DownloadProgressChanged;
 
             await client.DownloadFileTaskAsync(card.DirectDownloadUri, DirInfo.ExecutablesDir.Value + $"\\{this.versionName}\\Cards\\Clothing\\" + Path.GetFileNameWithoutExtension(card.DirectDownloadUri.OriginalString) + ".png");
@@ -122,7 +137,7 @@ namespace VivaLauncher.API.CardManager
 
         private async Task DownloadCard(CharacterCard characterCard)
         {
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             client.DownloadProgressChanged += Client_DownloadProgressChanged;
 
             OverallProgressLabel.Content = $"Syncing card {Path.GetFileNameWithoutExtension(characterCard.DirectDownloadUri.OriginalString)} || {OverallProgresbar.Value}/{OverallProgresbar.Maximum}";

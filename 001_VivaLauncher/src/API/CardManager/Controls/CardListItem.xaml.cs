@@ -275,7 +275,7 @@ namespace VivaLauncher.API.CardManager.Controls
                         {
                             // The client drives the progress bar and disables the button during
                             // each download.
-                            var client = new CardItemWebClientExtended(DownloadProgressBar, ActionButton);
+                            using var client = new CardItemWebClientExtended(DownloadProgressBar, ActionButton);
                             // Paths start null so the catch can tell which files were created;
                             // File.Exists returns false for null.
                             string characterFile = null;
@@ -310,21 +310,24 @@ namespace VivaLauncher.API.CardManager.Controls
                             catch (Exception ex)
                             {
                                 // Removes whatever was downloaded, so no file stays without a
-                                // database row; the dialog is modal, so the handler waits until it
-                                // closes.
+                                // database row, and resets the button and bar that the download
+                                // left; the dialog is modal, so the handler waits until it closes.
                                 var file = characterFile;
                                 var file2 = skinFile;
                                 if (File.Exists(file))
                                     File.Delete(file);
                                 if (File.Exists(file2))
                                     File.Delete(file2);
+                                ActionButton.IsEnabled = true;
+                                ActionButton.Content = "Install";
+                                DownloadProgressBar.Visibility = Visibility.Hidden;
                                 var errorWindow = new ErrorWindow(ex);
                                 errorWindow.ShowDialog();
                             }
                         }
                         else
                         {
-                            var client = new CardItemWebClientExtended(DownloadProgressBar, ActionButton);
+                            using var client = new CardItemWebClientExtended(DownloadProgressBar, ActionButton);
                             string clothingFile = null;
                             try
                             {
@@ -411,7 +414,9 @@ namespace VivaLauncher.API.CardManager.Controls
                             catch (Exception ex)
                             {
                                 // This error window is shown non-modally, unlike the install
-                                // failures, and the bar is left as it was.
+                                // failures, and the bar is left as it was; the button keeps the
+                                // Delete mode, so it reads Delete again.
+                                ActionButton.Content = "Delete";
                                 var window = new ErrorWindow(ex);
                                 window.Show();
                             }
@@ -442,6 +447,7 @@ namespace VivaLauncher.API.CardManager.Controls
                             }
                             catch (Exception ex)
                             {
+                                ActionButton.Content = "Delete";
                                 var window = new ErrorWindow(ex);
                                 window.Show();
                             }
