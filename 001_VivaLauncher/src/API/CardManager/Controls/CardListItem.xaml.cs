@@ -229,7 +229,7 @@ namespace VivaLauncher.API.CardManager.Controls
 
             if (!File.Exists(file))
             {
-                var client = new WebClient();
+                using var client = new WebClient();
                 await client.DownloadFileTaskAsync(thumbnail, file);
             }
 
