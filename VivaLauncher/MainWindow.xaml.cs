@@ -51,7 +51,7 @@ namespace VivaLauncher
         /// </summary>
         private string _appdataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\";
 
-        public string AppdataDir1
+        public string AppdataDir
         {
             get { return _appdataDir; }
             set { _appdataDir = value; }
@@ -78,14 +78,14 @@ namespace VivaLauncher
             Startup = true;
             API = new APIHandler(this);
 
-            if (!Directory.Exists(AppdataDir1))
+            if (!Directory.Exists(AppdataDir))
             {
-                Directory.CreateDirectory(AppdataDir1);
+                Directory.CreateDirectory(AppdataDir);
             }
 
-            if (!Directory.Exists(AppdataDir1 + "\\Resources"))
+            if (!Directory.Exists(AppdataDir + "\\Resources"))
             {
-                Directory.CreateDirectory(AppdataDir1 + "\\Resources");
+                Directory.CreateDirectory(AppdataDir + "\\Resources");
             }
 
             if (!File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VivaLauncher\\Resources\\Persistent.json"))

@@ -280,20 +280,20 @@ namespace VivaLauncher
                     APIVersion[] apiReturn = api.GetGameUpdates();
                     if (apiReturn != null)
                     {
-                        foreach (var APIVersion in apiReturn)
+                        foreach (var version in apiReturn)
                         {
                             // Versions are keyed by VersionName; an existing row is left as it is,
                             // so only names not seen before are added, marked as not installed and
                             // with no code.
-                            GameVersionModel model = await context.AvailableGameVersions.FindAsync(APIVersion.VersionName);
+                            GameVersionModel model = await context.AvailableGameVersions.FindAsync(version.VersionName);
                             if (model == null)
                             {
                                 model = new GameVersionModel();
                                 model.Code = null;
-                                model.DirectDownloadUri = APIVersion.DirectDownloadUri;
-                                model.VersionName = APIVersion.VersionName;
-                                model.VersionLadder = APIVersion.VersionLadder;
-                                model.HotfixLadder = APIVersion.HotfixLadder;
+                                model.DirectDownloadUri = version.DirectDownloadUri;
+                                model.VersionName = version.VersionName;
+                                model.VersionLadder = version.VersionLadder;
+                                model.HotfixLadder = version.HotfixLadder;
                                 model.IsInstalled = false;
                                 model.Type = GameVersionModel.GameVersionType.Release;
                                 await context.AvailableGameVersions.AddAsync(model);

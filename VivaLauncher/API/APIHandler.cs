@@ -184,13 +184,13 @@ namespace VivaLauncher.API
                             extractor.ExtractArchive(DirInfo.ExecutablesDir.Value);
                         }
                         string pattern = version.VersionName.Split(' ')[version.VersionName.Split(' ').Length - 1];
-                        string path1 = Directory.GetDirectories(DirInfo.ExecutablesDir.Value).Where(x => x.Contains(pattern)).FirstOrDefault();
-                        string path2 = path1.Remove(path1.LastIndexOf("\\")) + "\\" + version.VersionName;
-                        if (path1 != path2)
+                        string extractedDir = Directory.GetDirectories(DirInfo.ExecutablesDir.Value).Where(x => x.Contains(pattern)).FirstOrDefault();
+                        string versionDir = extractedDir.Remove(extractedDir.LastIndexOf("\\")) + "\\" + version.VersionName;
+                        if (extractedDir != versionDir)
                         {
-                            Directory.Move(path1, path2);
+                            Directory.Move(extractedDir, versionDir);
                         }
-                        model.LocalExePath = path1.Remove(path1.LastIndexOf("\\")) + "\\" + version.VersionName;
+                        model.LocalExePath = extractedDir.Remove(extractedDir.LastIndexOf("\\")) + "\\" + version.VersionName;
                         model.IsInstalled = true;
                         version.IsInstalled = true;
                         stream.Dispose();
@@ -241,13 +241,13 @@ namespace VivaLauncher.API
                             extractor.ExtractArchive(DirInfo.ExecutablesDir.Value);
                         }
                         string pattern = version.VersionName.Split(' ')[version.VersionName.Split(' ').Length - 1];
-                        string path1 = Directory.GetDirectories(DirInfo.ExecutablesDir.Value).Where(x => x.Contains(pattern)).FirstOrDefault();
-                        string path2 = path1.Remove(path1.LastIndexOf("\\")) + "\\" + version.VersionName;
-                        if (path1 != path2)
+                        string extractedDir = Directory.GetDirectories(DirInfo.ExecutablesDir.Value).Where(x => x.Contains(pattern)).FirstOrDefault();
+                        string versionDir = extractedDir.Remove(extractedDir.LastIndexOf("\\")) + "\\" + version.VersionName;
+                        if (extractedDir != versionDir)
                         {
-                            Directory.Move(path1, path2);
+                            Directory.Move(extractedDir, versionDir);
                         }
-                        model.LocalExePath = path1.Remove(path1.LastIndexOf("\\")) + "\\" + version.VersionName;
+                        model.LocalExePath = extractedDir.Remove(extractedDir.LastIndexOf("\\")) + "\\" + version.VersionName;
                         model.IsInstalled = true;
                         stream.Dispose();
                         File.Delete(Path.GetTempPath() + version.VersionName + ".rar");
@@ -272,13 +272,13 @@ namespace VivaLauncher.API
 
         public async Task<Tuple<bool, APIVersion>> RedeemCodeAsync(string code)
         {
-            using HttpClient _HttpClient = new HttpClient();
-            _HttpClient.BaseAddress = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/"));
-            _HttpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
-            _HttpClient.DefaultRequestHeaders.Add("Verify", code);
-            using WebClient _WebClient = new WebClient();
-            _WebClient.Headers.Add("Verify", code);
-            string json = await (await _HttpClient.GetAsync("downloads").ConfigureAwait(false)).Content.ReadAsStringAsync();
+            using HttpClient httpClient = new HttpClient();
+            httpClient.BaseAddress = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/"));
+            httpClient.DefaultRequestHeaders.Add("User-Agent", "Vivalauncher");
+            httpClient.DefaultRequestHeaders.Add("Verify", code);
+            using WebClient webClient = new WebClient();
+            webClient.Headers.Add("Verify", code);
+            string json = await (await httpClient.GetAsync("downloads").ConfigureAwait(false)).Content.ReadAsStringAsync();
             if (json == "Incorrect verification key!")
                 return new Tuple<bool, APIVersion>(false, null);
             else

@@ -245,7 +245,7 @@ namespace VivaLauncher.API.CardManager
             // The list is rebuilt from scratch, so shading and the match count start over.
             CardListView.Items.Clear();
 
-            bool tmp;
+            bool showCard;
             // installedCardFileNames stays empty unless the installed filter is on.
             if (FilterBar.CardInstalledFilter)
             {
@@ -264,13 +264,13 @@ namespace VivaLauncher.API.CardManager
             bool doColor = true;
             foreach (var card in CharacterCardModels)
             {
-                // tmp starts true for each card and every check below can only clear it.
-                tmp = true;
+                // showCard starts true for each card and every check below can only clear it.
+                showCard = true;
 
                 //Hide installed cards
                 if(installedCardFileNames.Contains(card.GetCardFileName()))
                 {
-                    tmp = false;
+                    showCard = false;
                 }
                 //Apply search
                 if (searchText is object && card.GetCardName().IndexOf(searchText, 0, StringComparison.CurrentCultureIgnoreCase) < 0 && searchText != "" && !card.GetCardName().Contains(searchText))
@@ -278,10 +278,10 @@ namespace VivaLauncher.API.CardManager
                     // A card is dropped when the search is non-empty and its name contains the
                     // text neither ignoring case nor exactly; searching "ann" keeps "Anna",
                     // because the case-insensitive IndexOf finds it at 0.
-                    tmp = false;
+                    showCard = false;
                 }
                 //Apply filtering
-                if (tmp)
+                if (showCard)
                 {
                     // Needs Version to be set beforehand. The skin is matched by
                     // AssociatedSkinCardID, and FirstOrDefault passes null when no skin has that
@@ -319,7 +319,7 @@ namespace VivaLauncher.API.CardManager
 
             CardListView.Items.Clear();
 
-            bool tmp;
+            bool showCard;
             // All installed clothing rows are read once before the loop, and the checks below
             // compare against that array.
             using VivaDbContext ctx = new VivaDbContext();
@@ -335,66 +335,66 @@ namespace VivaLauncher.API.CardManager
                 {
                     // With the installed filter on, a card is kept only if its Id appears among
                     // the installed clothing rows.
-                    tmp = true;
+                    showCard = true;
                     //Keep only installed cards if that filter is applied
-                    if (tmp && FilterBar.CardInstalledFilter)
-                        tmp = clothingCards.Any(x => x.Id == card.Id);
+                    if (showCard && FilterBar.CardInstalledFilter)
+                        showCard = clothingCards.Any(x => x.Id == card.Id);
                     //Apply search
                     if (searchText is object && card.GetCardName().IndexOf(searchText, 0, StringComparison.CurrentCultureIgnoreCase) < 0 && searchText != "" && !card.GetCardName().Contains(searchText))
                     {
                         // Same search rule as the character pass.
-                        tmp = false;
+                        showCard = false;
                     }
                     //Apply filtering
-                    if (tmp)
+                    if (showCard)
                     {
                         // The card's category selects the matching filter bar flag; a category
                         // outside the nine listed cases is always hidden.
                         switch (card.CardCategory)
                         {
                             case ClothingCardModel.CardCategoryEnum.Accessories:
-                                tmp = FilterBar.AccessoryFilter;
+                                showCard = FilterBar.AccessoryFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Jacket:
-                                tmp = FilterBar.JacketFilter;
+                                showCard = FilterBar.JacketFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Pants:
-                                tmp = FilterBar.PantsFilter;
+                                showCard = FilterBar.PantsFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Panty:
-                                tmp = FilterBar.PantyFilter;
+                                showCard = FilterBar.PantyFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Shirt:
-                                tmp = FilterBar.ShirtFilter;
+                                showCard = FilterBar.ShirtFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Shoes:
-                                tmp = FilterBar.ShoesFilter;
+                                showCard = FilterBar.ShoesFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Skirt:
-                                tmp = FilterBar.SkirtFilter;
+                                showCard = FilterBar.SkirtFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Stockings:
-                                tmp = FilterBar.StockingsFilter;
+                                showCard = FilterBar.StockingsFilter;
                                 break;
 
                             case ClothingCardModel.CardCategoryEnum.Swimsuit:
-                                tmp = FilterBar.SwimsuitFilter;
+                                showCard = FilterBar.SwimsuitFilter;
                                 break;
 
                             default:
-                                tmp = false;
+                                showCard = false;
                                 break;
                         }
                     }
 
-                    if (tmp)
+                    if (showCard)
                     {
                         var cardListItem = new CardListItem(Version.VersionName);
                         cardListItem.SetCard(card);
