@@ -24,7 +24,7 @@ namespace VivaLauncher
         {
             get
             {
-                string p = new DirInfo(Configuration.PersistentData.ReadFromFile().GameInstallDirectory).Value;
+                string p = Configuration.PersistentData.ReadFromFile().GameInstallDirectory;
                 if (p == null)
                 {
                     return new DirInfo(

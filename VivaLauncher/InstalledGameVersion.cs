@@ -19,7 +19,7 @@ namespace VivaLauncher
         public InstalledGameVersion(string versionName, string localExePath)
         {
             VersionName = versionName;
-            LocalExePath = (localExePath);
+            LocalExePath = localExePath;
         }
 
         public override string ToString()

@@ -25,8 +25,6 @@ using Data.JsonModels;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Squirrel;
-using StreamReader = System.IO.StreamReader;
-using UriBuilder = System.UriBuilder;
 using VivaLauncher.API;
 using VivaLauncher.API.Components;
 using VivaLauncher.Configuration;
@@ -428,15 +426,14 @@ namespace VivaLauncher
                         errorWindow.ShowDialog();
                         throw;
                     }
-                };
+                }
             }
 
             public async Task DownloadUpdates(UpdateInfo updates)
             {
                 using (var manager = new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
                 {
-                    var sendUpdateProgress = new Action<int>(SendUpdateBarEvent);
-                    await manager.DownloadReleases(updates.ReleasesToApply, sendUpdateProgress);
+                    await manager.DownloadReleases(updates.ReleasesToApply, SendUpdateBarEvent);
                 }
 
 
@@ -446,7 +443,7 @@ namespace VivaLauncher
             {
                 using (var manager = new UpdateManager(ServerAddress.Resolve(@"https://launcher.example/Launcher/Updates/")))
                 {
-                    await manager.ApplyReleases(updates, new Action<int>(SendUpdateBarEvent));
+                    await manager.ApplyReleases(updates, SendUpdateBarEvent);
 
                 }
             }

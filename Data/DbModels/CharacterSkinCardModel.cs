@@ -47,7 +47,7 @@ namespace Data.DbModels
 
         public string GetCardFileNameWithExtension()
         {
-            var cardFileName = DirectDownloadUri.OriginalString.Split('/')[(DirectDownloadUri.OriginalString.Split('/').Length) - 1];
+            var cardFileName = DirectDownloadUri.OriginalString.Split('/')[DirectDownloadUri.OriginalString.Split('/').Length - 1];
             return ReplaceInvalidChars(cardFileName);
         }
 

@@ -301,7 +301,7 @@ namespace VivaLauncher.API
         {
             HttpRequestMessage sendData = new HttpRequestMessage();
             sendData.Method = HttpMethod.Post;
-            sendData.RequestUri = new Uri(ServerAddress.Resolve($"https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/dlcount"));
+            sendData.RequestUri = new Uri(ServerAddress.Resolve("https://game-portal.example/" + Configuration.PersistentData.ReadFromFile().APISegmentType + "/dlcount"));
             sendData.Headers.Add("key", "unknownsystem");
             sendData.Headers.Add("version", versionName.Replace("Viva Project ", ""));
             await _HttpClient.SendAsync(sendData);
@@ -311,7 +311,7 @@ namespace VivaLauncher.API
         {
             string[] Suffix = { "Bytes", "Kb", "Mb", "Gb", "Tb", "Pb" };
             int i = 0;
-            decimal dValue = (decimal)bytes;
+            decimal dValue = bytes;
             while (Math.Round(dValue / 1024) >= 1)
             {
                 dValue /= 1024;

@@ -203,11 +203,9 @@ namespace VivaLauncher.API.CardManager.Controls
         {
             using (var context = new VivaDbContext())
             {
-                {
-                    if (CardType == CardTypeEnum.Character)
-                        return context.InstalledCharacterCards.Any(x => x.ID == CharacterCard.ID);
-                    return context.InstalledClothingCards.Any(x => x.Id == ClothingCard.Id);
-                }
+                if (CardType == CardTypeEnum.Character)
+                    return context.InstalledCharacterCards.Any(x => x.ID == CharacterCard.ID);
+                return context.InstalledClothingCards.Any(x => x.Id == ClothingCard.Id);
             }
         }
 
@@ -246,7 +244,6 @@ namespace VivaLauncher.API.CardManager.Controls
             }
             catch (NotSupportedException)
             {
-                file = file ?? "";
             }
             catch (Exception ex)
             {
@@ -312,12 +309,10 @@ namespace VivaLauncher.API.CardManager.Controls
                                 // Removes whatever was downloaded, so no file stays without a
                                 // database row, and resets the button and bar that the download
                                 // left; the dialog is modal, so the handler waits until it closes.
-                                var file = characterFile;
-                                var file2 = skinFile;
-                                if (File.Exists(file))
-                                    File.Delete(file);
-                                if (File.Exists(file2))
-                                    File.Delete(file2);
+                                if (File.Exists(characterFile))
+                                    File.Delete(characterFile);
+                                if (File.Exists(skinFile))
+                                    File.Delete(skinFile);
                                 ActionButton.IsEnabled = true;
                                 ActionButton.Content = "Install";
                                 DownloadProgressBar.Visibility = Visibility.Hidden;
@@ -349,9 +344,8 @@ namespace VivaLauncher.API.CardManager.Controls
                             }
                             catch (Exception ex)
                             {
-                                var file = clothingFile;
-                                if (File.Exists(file))
-                                    File.Delete(file);
+                                if (File.Exists(clothingFile))
+                                    File.Delete(clothingFile);
                                 // The download's own re-enable step may have been skipped by the
                                 // exception, so the button is enabled here; the mode is then read
                                 // from the database after the dialog closes.

@@ -32,20 +32,20 @@ namespace VivaLauncher.API.CardManager.Controls
         /// Each filter is true only when its box is checked; unchecked and indeterminate (null)
         /// both read as false.
         /// </summary>
-        public bool AccessoryFilter => AccessoriesCheckBox.IsChecked == true ? true : false;
-        public bool JacketFilter => JacketCheckBox.IsChecked == true ? true : false;
-        public bool PantsFilter => PantsCheckBox.IsChecked == true ? true : false;
-        public bool PantyFilter => PantiesCheckBox.IsChecked == true ? true : false;
-        public bool ShirtFilter => ShirtCheckBox.IsChecked == true ? true : false;
-        public bool ShoesFilter => ShoesCheckBox.IsChecked == true ? true : false;
-        public bool SkirtFilter => SkirtCheckBox.IsChecked == true ? true : false;
-        public bool StockingsFilter => StockingsCheckBox.IsChecked == true ? true : false;
-        public bool SwimsuitFilter => SwimsuitCheckBox.IsChecked == true ? true : false;
+        public bool AccessoryFilter => AccessoriesCheckBox.IsChecked == true;
+        public bool JacketFilter => JacketCheckBox.IsChecked == true;
+        public bool PantsFilter => PantsCheckBox.IsChecked == true;
+        public bool PantyFilter => PantiesCheckBox.IsChecked == true;
+        public bool ShirtFilter => ShirtCheckBox.IsChecked == true;
+        public bool ShoesFilter => ShoesCheckBox.IsChecked == true;
+        public bool SkirtFilter => SkirtCheckBox.IsChecked == true;
+        public bool StockingsFilter => StockingsCheckBox.IsChecked == true;
+        public bool SwimsuitFilter => SwimsuitCheckBox.IsChecked == true;
         /// <summary>
         /// Not part of FilterEventArgs; listeners of OnNewFiltersApplied read it from this
         /// property.
         /// </summary>
-        public bool CardInstalledFilter => HideInstalledCardsCheckbox.IsChecked == true ? true : false;
+        public bool CardInstalledFilter => HideInstalledCardsCheckbox.IsChecked == true;
 
         /// <summary>
         /// Clears the box only when it holds exactly the prompt text, so a real query survives
