@@ -63,13 +63,13 @@ namespace VivaLauncher
             DirectDownloadUri = version.DirectDownloadUri;
             Type = version.Type;
 
-            var progFiles = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var gameDir = $"{progFiles}\\VivaLauncher\\Game\\{VersionName}";
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var gameDir = $"{appData}\\VivaLauncher\\Game\\{VersionName}";
 
             if (Directory.Exists(gameDir))
             {
                 IsInstalled = true;
-                LocalExePath = $"{progFiles}\\VivaLauncher\\Game\\{VersionName}\\vivaproject.exe";
+                LocalExePath = $"{appData}\\VivaLauncher\\Game\\{VersionName}\\vivaproject.exe";
             }
             else
             {
@@ -90,13 +90,13 @@ namespace VivaLauncher
             Type = version.Type;
             Code = code;
 
-            var progFiles = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var gameDir = $"{progFiles}\\VivaLauncher\\Game\\{VersionName}";
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var gameDir = $"{appData}\\VivaLauncher\\Game\\{VersionName}";
 
             if (Directory.Exists(gameDir))
             {
                 IsInstalled = true;
-                LocalExePath = $"{progFiles}\\VivaLauncher\\Game\\{VersionName}\\vivaproject.exe";
+                LocalExePath = $"{appData}\\VivaLauncher\\Game\\{VersionName}\\vivaproject.exe";
             }
             else
             {

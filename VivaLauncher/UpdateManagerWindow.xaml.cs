@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Encoding = System.Text.Encoding;
 using Newtonsoft.Json;
 using Squirrel;
 using VivaLauncher.Configuration;

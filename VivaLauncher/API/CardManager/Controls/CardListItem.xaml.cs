@@ -19,7 +19,6 @@ using System.Windows.Media.Imaging;
 using Data.DbModels;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Path = System.IO.Path;
 
 namespace VivaLauncher.API.CardManager.Controls
 {
